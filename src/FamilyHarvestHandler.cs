@@ -11,11 +11,8 @@ using System.Text.Json.Serialization;
 using System.Runtime.InteropServices;
 using Autodesk.Revit.UI;
 using Autodesk.Revit.DB;
-using Autodesk.Revit.DB.Events;
 using Autodesk.Revit.Attributes;
 using Autodesk.Revit.ApplicationServices;
-using Autodesk.Revit.UI.Events;
-using Autodesk.Revit.UI.Selection;
 using Microsoft.Win32;
 using RevKit.Services;
 using ComboBox = System.Windows.Controls.ComboBox;
@@ -204,7 +201,7 @@ namespace RevKit
             => string.Join("_", (name ?? "family").Split(Path.GetInvalidFileNameChars()));
 
         /// <summary>Open a document by path without UI, auditing off, detaching workshared.</summary>
-        private static Document OpenBackground(Autodesk.Revit.ApplicationServices.Application app, string path)
+        internal static Document OpenBackground(Autodesk.Revit.ApplicationServices.Application app, string path)
         {
             var modelPath = ModelPathUtils.ConvertUserVisiblePathToModelPath(path);
             var opts = new OpenOptions { Audit = false };

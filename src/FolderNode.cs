@@ -1,4 +1,6 @@
 using System.Collections.Generic;
+using System.IO;
+using System.Linq;
 
 namespace RevKit
 {
@@ -15,5 +17,24 @@ namespace RevKit
         /// Children is get-only, so a tree is built by adding to this list, never by replacing it.
         /// </summary>
         public List<FolderNode> Children { get; } = new List<FolderNode>();
+
+        /// <summary>
+        /// One node per configured folder that exists, with its subfolders; Count is the .rfa files
+        /// directly in each folder.
+        /// </summary>
+        public static List<FolderNode> Scan(IEnumerable<string> folders)
+            => folders.Where(Directory.Exists).Select(Build).ToList();
+
+        private static FolderNode Build(string path)
+        {
+            var node = new FolderNode
+            {
+                Name = Path.GetFileName(Path.TrimEndingDirectorySeparator(path)) is { Length: > 0 } n ? n : path,
+                FullPath = path,
+                Count = Directory.GetFiles(path, "*.rfa").Length
+            };
+            foreach (var dir in Directory.GetDirectories(path).OrderBy(d => d)) node.Children.Add(Build(dir));
+            return node;
+        }
     }
 }

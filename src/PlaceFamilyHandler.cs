@@ -32,10 +32,10 @@ namespace RevKit
                 using (Transaction t = new Transaction(doc, "RevKit Load Family"))
                 {
                     t.Start();
-                    // Cloud items use AutoOverwriteLoadOptions. Local items use Revit's own
+                    // Cloud items use LicenseLoadOptions. Local items use Revit's own
                     // conflict options.
                     IFamilyLoadOptions opts = FamilyItem.IsCloud
-                        ? (IFamilyLoadOptions)new AutoOverwriteLoadOptions()
+                        ? (IFamilyLoadOptions)new LicenseLoadOptions()
                         : UIDocument.GetRevitUIFamilyLoadOptions();
 
                     Autodesk.Revit.DB.Family loadedFam = null;

@@ -60,13 +60,13 @@ namespace RevKit.UI
             foreach (FamilyParameter fp in famMgr.Parameters)
             {
                 var key = fp.Definition.Name;
-                // The first non-null reading wins; since the integer text is never null, the
-                // double and element-id readings are never reached.
+                // The first non-null reading wins; a reading the parameter has no value for is
+                // null, so the chain falls through to the double and element-id readings.
                 var val = type.AsValueString(fp) ??
                          type.AsString(fp) ??
-                         type.AsInteger(fp).ToString() ??
-                         type.AsDouble(fp).ToString() ??
-                         type.AsElementId(fp).Value.ToString();
+                         type.AsInteger(fp)?.ToString() ??
+                         type.AsDouble(fp)?.ToString() ??
+                         type.AsElementId(fp)?.Value.ToString();
                 // Assigning by key lets a later parameter with the same name replace an earlier
                 // one.
                 meta.Parameters[key] = val;
