@@ -155,7 +155,7 @@ namespace Autodesk.Revit.DB
             var cat = source.Settings.Categories.Find(value);
             if (cat?.Parent == null) return -1;
             var parent = Settings.Categories[cat.Parent.BuiltInCategory];
-            return (parent.SubCategories.get_Item(cat.Name) ?? AddSubCategory(parent, cat.Name, check)).Id.Value;
+            return (parent.SubCategories[cat.Name] ?? AddSubCategory(parent, cat.Name, check)).Id.Value;
         }
 
         internal Category AddSubCategory(Category parent, string name, bool check = true)

@@ -199,14 +199,13 @@ namespace Autodesk.Revit.DB
         public int Size => Items.Count;
         public bool IsEmpty => Items.Count == 0;
         public bool Contains(string key) => Items.Any(c => c.Name == key);
-        public Category get_Item(string key) => Items.FirstOrDefault(c => c.Name == key);
+        public virtual Category this[string key] => Items.FirstOrDefault(c => c.Name == key);
         public System.Collections.IEnumerator GetEnumerator() => Items.GetEnumerator();
     }
 
     public class Categories : CategoryNameMap
     {
         public Category this[BuiltInCategory categoryId] => Items.FirstOrDefault(c => c.Id.Value == (long)categoryId);
-        public Category this[string name] => get_Item(name);
 
         internal Category Find(long id)
         {

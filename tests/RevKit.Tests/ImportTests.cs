@@ -52,7 +52,7 @@ namespace RevKit.Tests
 
             var doc = ui.ActiveUIDocument.Document;
             Assert.Equal(new[] { "Concrete", "Oak" }, Names<Material>(doc));
-            Assert.NotNull(doc.Settings.Categories[BuiltInCategory.OST_Lines].SubCategories.get_Item("Thin"));
+            Assert.NotNull(doc.Settings.Categories[BuiltInCategory.OST_Lines].SubCategories["Thin"]);
             Assert.Contains("Wall Detail", Names<View>(doc));
             Assert.Equal("A101", Assert.Single(new FilteredElementCollector(doc).OfClass(typeof(ViewSheet)).Cast<ViewSheet>()).SheetNumber);
             var dlg = LastDialog();
