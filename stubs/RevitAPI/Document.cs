@@ -68,7 +68,7 @@ namespace Autodesk.Revit.DB
         {
             EnsureModifiable();
             var gone = _elements.Where(e => elementIds.Contains(e.Id) || elementIds.Contains(e.OwnerViewId)).ToList();
-            foreach (var e in gone) { _elements.Remove(e); e.Doc = null; }
+            foreach (var e in gone) _elements.Remove(e);
             return gone.Select(e => e.Id).ToList();
         }
 
