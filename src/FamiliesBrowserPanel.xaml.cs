@@ -148,7 +148,7 @@ namespace RevKit
             if (!(CloudFamiliesList.SelectedItem is CloudFamilyInfo fam) || client == null) return;
             // The file is named after the family, because Revit names a loaded family after its file.
             var path = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
-                "RevKit", "cloud-cache", "families", string.Join("_", fam.Name.Split(Path.GetInvalidFileNameChars())) + ".rfa");
+                "RevKit", "cloud-cache", "families", FamilyHarvestHandler.Sanitize(fam.Name) + ".rfa");
             try
             {
                 var (ok, message) = await client.DownloadFamilyToFileAsync(fam.Id, path);

@@ -197,7 +197,7 @@ namespace RevKit
         /// A null name falls back to "family". Splitting on the invalid characters and joining with
         /// "_" replaces each of them.
         /// </summary>
-        private static string Sanitize(string name)
+        internal static string Sanitize(string name)
             => string.Join("_", (name ?? "family").Split(Path.GetInvalidFileNameChars()));
 
         /// <summary>Open a document by path without UI, auditing off, detaching workshared.</summary>
