@@ -160,6 +160,6 @@ namespace RevKit
         }
 
         private async void CheckUpdates_Click(object sender, RoutedEventArgs e)
-            => await UpdateService.PromptIfAvailableAsync(this, manual: false);
+            => await UpdateService.PromptIfAvailableAsync(this, manual: true);
     }
 }
