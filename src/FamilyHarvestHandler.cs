@@ -32,7 +32,7 @@ namespace RevKit
     ///
     /// For each chosen family: open a background Document on the source, EditFamily it,
     /// SaveAs a .rfa into a temp folder, then hand the file to
-    /// <see cref="CloudClient.UploadFamilyAsync"/>.
+    /// <see cref="CloudBackendClient.UploadFamilyAsync"/>.
     ///
     /// Families are uploaded one at a time.
     /// </summary>
