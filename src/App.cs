@@ -174,13 +174,12 @@ namespace RevKit
             tplBtn.ToolTipImage = tplBtn.LargeImage;
 
             // Harvest shares the template panel rather than getting its own panel.
-            var harvestPanel = tplPanel;
             var harvestBtnData = new PushButtonData("HarvestFamilies", "Harvest\nFamilies", thisAssemblyPath,
                 typeof(RevKit.Commands.HarvestFamiliesCommand).FullName)
             {
                 ToolTip = "Pull families out of an uploaded project into the shared Family Library, each into a collection you choose"
             };
-            var harvestBtn = (PushButton)harvestPanel.AddItem(harvestBtnData);
+            var harvestBtn = (PushButton)tplPanel.AddItem(harvestBtnData);
             harvestBtn.Image = LoadImage("Resources/Icons/explorer16.png");
             harvestBtn.LargeImage = LoadImage("Resources/Icons/explorer32.png");
             harvestBtn.ToolTipImage = harvestBtn.LargeImage;
