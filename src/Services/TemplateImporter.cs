@@ -264,10 +264,9 @@ namespace RevKit.Services
             {
                 if (!e.ViewSpecific) return false;
                 if (e.Category == null) return false;
-                // Category ids below zero are built-in categories; this one is excluded by its id
-                // alone, so a view-specific element of that category never becomes drafting
-                // content.
-                if (e.Category.Id.Value == -2000575L) return false;
+                // Legend components are excluded by their category id, so a view-specific legend
+                // component never becomes drafting content.
+                if (e.Category.Id.Value == (long)BuiltInCategory.OST_LegendComponents) return false;
                 return true;
             }
             catch { return false; }
